@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace BRILERIA
+{
+	/*---------------------------------*/
+	/*  一個行程只有一個 Alarm: 先寫設定 */
+	/*  檔, 再建立, 所有測試共用         */
+	/*---------------------------------*/
+
+	public class AlarmFixture : IDisposable
+	{
+		public static readonly string	BasePath = Directory.GetParent( Directory.GetCurrentDirectory() ).FullName;
+		public static readonly string	DataCardDir = Path.Combine( BasePath, "datacard" );
+
+		public AlarmCollection			NMTAlarmCol = new AlarmCollection();
+		public Alarm					NMTAlarm;
+		public UdpClient				StateSock = new UdpClient( new IPEndPoint( IPAddress.Loopback, 28021 ) );
+		public UdpClient				ServerSock = new UdpClient( new IPEndPoint( IPAddress.Parse( "127.0.0.2" ), 7227 ) );
+
+		public AlarmFixture()
+		{
+			if ( Directory.Exists( DataCardDir ) )
+				Directory.Delete( DataCardDir, true );
+			Directory.CreateDirectory( Path.Combine( DataCardDir, "configure" ) );
+			File.WriteAllText( Path.Combine( DataCardDir, "configure", "NMTSTATION.ini" ),
+				"[COMMON]\r\nNMTNAME=TEST01\r\nCOMMSEVERIP=127.0.0.2\r\n" );
+
+			StateSock.Client.ReceiveTimeout = 15000;
+			ServerSock.Client.ReceiveTimeout = 1000;
+			NMTAlarm = new Alarm( NMTAlarmCol );
+		}
+
+		public void Dispose()
+		{
+			NMTAlarm.Dispose();
+			StateSock.Close();
+			ServerSock.Close();
+		}
+	}
+
+	[CollectionDefinition( "Alarm" )]
+	public class AlarmCollectionDefinition : ICollectionFixture<AlarmFixture>
+	{
+	}
+
+	[Collection( "Alarm" )]
+	public class AlarmTests
+	{
+		private AlarmFixture		Fixture;
+
+		public AlarmTests( AlarmFixture MyFixture )
+		{
+			Fixture = MyFixture;
+		}
+
+		private static string At( DateTime Time )
+		{
+			return Time.ToString( "yyyyMMdd HH:mm:ss" );
+		}
+
+		private static bool WaitFor( Func<bool> Condition )
+		{
+			for ( int i = 0; i < 50; i++ )
+			{
+				try
+				{
+					if ( Condition() )
+						return true;
+				}
+				catch ( System.Exception MyError )
+				{
+					string d1 = MyError.Message;
+				}
+				Thread.Sleep( 200 );
+			}
+			return false;
+		}
+
+		private bool WaitReport( string Report )
+		{
+			IPEndPoint		From = null;
+
+			return WaitFor( () => Encoding.ASCII.GetString( Fixture.ServerSock.Receive( ref From ) ) == Report );
+		}
+
+		[Fact]
+		public void ReportsStartThenWatchToLocalMonitors()
+		{
+			IPEndPoint		From = null;
+
+			Assert.Equal( "ALARM=START", Encoding.ASCII.GetString( Fixture.StateSock.Receive( ref From ) ) );
+			Assert.Equal( "ALARM=WATCH", Encoding.ASCII.GetString( Fixture.StateSock.Receive( ref From ) ) );
+			Assert.True( Fixture.NMTAlarm.IsAlive );
+		}
+
+		[Fact]
+		public void ReportsDoorStartAndCloseAndFilesItsRecord()
+		{
+			AlarmInfo		Door = Fixture.NMTAlarmCol.Door;
+
+			Door.StartTime = DateTime.Now;
+			Door.WorkPoint = AlarmInfo.AlarmStatus.On;
+			Assert.True( WaitReport( "NMTDOOROPENED,TEST01," + At( Door.StartTime ) + ",START,,\r\n" ) );
+
+			Door.CloseTime = DateTime.Now;
+			Door.WorkPoint = AlarmInfo.AlarmStatus.Off;
+			Assert.True( WaitReport( "NMTDOOROPENED,TEST01," + At( Door.StartTime ) + ",CLOSE," + At( Door.CloseTime ) + ",\r\n" ) );
+
+			string			FileName = Door.StartTime.ToString( "yyyyMMddHHmmss" ) + "02.alm";
+			string			Record = "TEST01" + At( Door.StartTime ) + At( Door.CloseTime ) + "NMTDOOROPENED".PadRight( 50 );
+			Assert.True( WaitFor( () => File.ReadAllText( Path.Combine( AlarmFixture.DataCardDir, "storefile", "alarm", FileName ) ) == Record ) );
+			Assert.Equal( Record, File.ReadAllText( Path.Combine( AlarmFixture.DataCardDir, "ftp", "warehouse", "0001", FileName ) ) );
+		}
+	}
+}
