@@ -134,6 +134,7 @@ namespace BRILERIA
 
 			CreateDirectory();
 			ReadConfigureInfo();
+			ReadAlarmConfigureInfo();
 
 			CreateAllThreads();
 		}

@@ -17,6 +17,7 @@ namespace BRILERIA
 	{
 		public static readonly string	BasePath = Directory.GetParent( Directory.GetCurrentDirectory() ).FullName;
 		public static readonly string	DataCardDir = Path.Combine( BasePath, "datacard" );
+		public static readonly string	AlarmIniFile = Path.Combine( DataCardDir, "configure", "ALARM.ini" );
 
 		public AlarmCollection			NMTAlarmCol = new AlarmCollection();
 		public Alarm					NMTAlarm;
@@ -30,6 +31,7 @@ namespace BRILERIA
 			Directory.CreateDirectory( Path.Combine( DataCardDir, "configure" ) );
 			File.WriteAllText( Path.Combine( DataCardDir, "configure", "NMTSTATION.ini" ),
 				"[COMMON]\r\nNMTNAME=TEST01\r\nCOMMSEVERIP=127.0.0.2\r\n" );
+			File.WriteAllText( AlarmIniFile, "[UPS]\r\nLASTALARMTIME=2026-01-02 03:04:05\r\n" );
 
 			StateSock.Client.ReceiveTimeout = 15000;
 			ServerSock.Client.ReceiveTimeout = 1000;
@@ -82,6 +84,13 @@ namespace BRILERIA
 			return false;
 		}
 
+		private static bool LastAlarmTimeIs( string Section, string Expected )
+		{
+			string			Value = null;
+
+			return WaitFor( () => new IniFile().ReadProfileString( AlarmFixture.AlarmIniFile, Section, "LASTALARMTIME", ref Value ) && ( Value == Expected ) );
+		}
+
 		private bool WaitReport( string Report )
 		{
 			IPEndPoint		From = null;
@@ -107,6 +116,7 @@ namespace BRILERIA
 			Door.StartTime = DateTime.Now;
 			Door.WorkPoint = AlarmInfo.AlarmStatus.On;
 			Assert.True( WaitReport( "NMTDOOROPENED,TEST01," + At( Door.StartTime ) + ",START,,\r\n" ) );
+			Assert.True( LastAlarmTimeIs( "DOOR", Door.StartTime.ToString( "yyyy-MM-dd HH:mm:ss" ) ) );
 
 			Door.CloseTime = DateTime.Now;
 			Door.WorkPoint = AlarmInfo.AlarmStatus.Off;
@@ -116,6 +126,21 @@ namespace BRILERIA
 			string			Record = "TEST01" + At( Door.StartTime ) + At( Door.CloseTime ) + "NMTDOOROPENED".PadRight( 50 );
 			Assert.True( WaitFor( () => File.ReadAllText( Path.Combine( AlarmFixture.DataCardDir, "storefile", "alarm", FileName ) ) == Record ) );
 			Assert.Equal( Record, File.ReadAllText( Path.Combine( AlarmFixture.DataCardDir, "ftp", "warehouse", "0001", FileName ) ) );
+			Assert.True( LastAlarmTimeIs( "DOOR", "" ) );
+		}
+
+		[Fact]
+		public void BringsBackAnAlarmOpenAtStartAndReportsItsClose()
+		{
+			AlarmInfo		UPS = Fixture.NMTAlarmCol.UPS;
+
+			Assert.Equal( AlarmInfo.AlarmStatus.WaitTransmit, UPS.WorkPoint );
+			Assert.Equal( new DateTime( 2026, 1, 2, 3, 4, 5 ), UPS.StartTime );
+
+			UPS.CloseTime = DateTime.Now;
+			UPS.WorkPoint = AlarmInfo.AlarmStatus.Off;
+			Assert.True( WaitReport( "NMT220VPOWEROFF,TEST01,20260102 03:04:05,CLOSE," + At( UPS.CloseTime ) + ",\r\n" ) );
+			Assert.True( LastAlarmTimeIs( "UPS", "" ) );
 		}
 	}
 }
