@@ -457,7 +457,7 @@ namespace BRILERIA
 						if ( !PC_ConfirmData[PC_WriteIndex].HasData &&
 							( RecvData.Length <= PC_ConfirmData[PC_WriteIndex].Data.Length ) )
 						{
-							PC_ConfirmData[PC_WriteIndex].Data = RecvData;
+							Array.Copy( RecvData, PC_ConfirmData[PC_WriteIndex].Data, RecvData.Length );
 							PC_ConfirmData[PC_WriteIndex].DataSize = RecvData.Length;
 							PC_ConfirmData[PC_WriteIndex].HasData = true;
 

@@ -98,6 +98,25 @@ namespace BRILERIA
 			return WaitFor( () => Encoding.ASCII.GetString( Fixture.ServerSock.Receive( ref From ) ) == Report );
 		}
 
+		private void TurnOn( AlarmInfo Unit )
+		{
+			Unit.StartTime = DateTime.Now;
+			Unit.WorkPoint = AlarmInfo.AlarmStatus.On;
+			Assert.True( WaitReport( Unit.Content + ",TEST01," + At( Unit.StartTime ) + ",START,,\r\n" ) );
+		}
+
+		private void Answer( string Confirm )
+		{
+			byte[]			ConfirmData = Encoding.ASCII.GetBytes( Confirm );
+
+			Fixture.ServerSock.Send( ConfirmData, ConfirmData.Length, new IPEndPoint( IPAddress.Loopback, 7227 ) );
+		}
+
+		private void Answer( AlarmInfo Unit, string Cmd )
+		{
+			Answer( Unit.Content + ",TEST01," + At( Unit.StartTime ) + "," + Cmd + ",,\r\n" );
+		}
+
 		[Fact]
 		public void ReportsStartThenWatchToLocalMonitors()
 		{
@@ -113,9 +132,7 @@ namespace BRILERIA
 		{
 			AlarmInfo		Door = Fixture.NMTAlarmCol.Door;
 
-			Door.StartTime = DateTime.Now;
-			Door.WorkPoint = AlarmInfo.AlarmStatus.On;
-			Assert.True( WaitReport( "NMTDOOROPENED,TEST01," + At( Door.StartTime ) + ",START,,\r\n" ) );
+			TurnOn( Door );
 			Assert.True( LastAlarmTimeIs( "DOOR", Door.StartTime.ToString( "yyyy-MM-dd HH:mm:ss" ) ) );
 
 			Door.CloseTime = DateTime.Now;
@@ -141,6 +158,52 @@ namespace BRILERIA
 			UPS.WorkPoint = AlarmInfo.AlarmStatus.Off;
 			Assert.True( WaitReport( "NMT220VPOWEROFF,TEST01,20260102 03:04:05,CLOSE," + At( UPS.CloseTime ) + ",\r\n" ) );
 			Assert.True( LastAlarmTimeIs( "UPS", "" ) );
+		}
+
+		[Fact]
+		public void ConfirmStartStopsTheReportsAndConfirmCloseEndsTheAlarm()
+		{
+			AlarmInfo		Noise = Fixture.NMTAlarmCol.Noise;
+
+			TurnOn( Noise );
+			Answer( Noise, "CONFIRMSTART" );
+			Assert.True( WaitFor( () => Noise.WorkPoint == AlarmInfo.AlarmStatus.WaitTransmit ) );
+
+			Noise.CloseTime = DateTime.Now;
+			Noise.WorkPoint = AlarmInfo.AlarmStatus.Off;
+			Assert.True( WaitFor( () => Noise.WorkPoint == AlarmInfo.AlarmStatus.WaitCloseConfirm ) );
+			Answer( Noise, "CONFIRMCLOSE" );
+			Assert.True( WaitFor( () => Noise.WorkPoint == AlarmInfo.AlarmStatus.None ) );
+		}
+
+		[Fact]
+		public void IgnoresConfirmationsForOtherStationsStartTimesOrFieldCounts()
+		{
+			AlarmInfo		Door = Fixture.NMTAlarmCol.Door;
+
+			TurnOn( Door );
+			Answer( "NMTDOOROPENED,OTHER01," + At( Door.StartTime ) + ",CONFIRMSTART,,\r\n" );
+			Answer( "NMTDOOROPENED,TEST01," + At( Door.StartTime.AddSeconds( -1 ) ) + ",CONFIRMSTART,,\r\n" );
+			Answer( "NMTDOOROPENED,TEST01," + At( Door.StartTime ) + ",CONFIRMSTART,\r\n" );
+			Thread.Sleep( 3000 );
+			Assert.Equal( AlarmInfo.AlarmStatus.On, Door.WorkPoint );
+
+			Answer( Door, "CONFIRMSTART" );
+			Assert.True( WaitFor( () => Door.WorkPoint == AlarmInfo.AlarmStatus.WaitTransmit ) );
+		}
+
+		[Fact]
+		public void TakesALongerConfirmationOnceTheConfirmRingHasWrapped()
+		{
+			AlarmInfo		Noise = Fixture.NMTAlarmCol.Noise;
+
+			TurnOn( Noise );
+			for ( int i = 0; i < 20; i++ )
+				Answer( "X" );
+			Thread.Sleep( 3000 );
+
+			Answer( Noise, "CONFIRMSTART" );
+			Assert.True( WaitFor( () => Noise.WorkPoint == AlarmInfo.AlarmStatus.WaitTransmit ) );
 		}
 	}
 }
