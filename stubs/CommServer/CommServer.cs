@@ -24,6 +24,7 @@ namespace BRILERIA
 		{
 			UdpClient		ServerSock = new UdpClient( new IPEndPoint( IPAddress.Parse( args[0] ), ALARM_PORT ) );
 			IPEndPoint		ClientAddr = new IPEndPoint( IPAddress.Any, 0 );
+			string			Report;
 			string[]		Fields;
 			byte[]			RecvData;
 			byte[]			ConfirmData;
@@ -31,9 +32,10 @@ namespace BRILERIA
 			while ( true )
 			{
 				RecvData = ServerSock.Receive( ref ClientAddr );
-				Console.WriteLine( Encoding.ASCII.GetString( RecvData ).TrimEnd() );
+				Report = Encoding.ASCII.GetString( RecvData );
+				Console.WriteLine( Report.TrimEnd() );
 
-				Fields = Encoding.ASCII.GetString( RecvData ).Split( new Char[] { ',' } );
+				Fields = Report.Split( new Char[] { ',' } );
 				if ( Fields.Length < 4 )
 					continue;
 
