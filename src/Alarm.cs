@@ -133,7 +133,8 @@ namespace BRILERIA
 			MyModuleStateBuf.Add( GetModuleStateName( MyWorkPoint ) );
 
 			CreateDirectory();
-			ReadConfigureInfo();
+			if ( !ReadConfigureInfo() )
+				return;
 			ReadAlarmConfigureInfo();
 
 			CreateAllThreads();
@@ -294,7 +295,8 @@ namespace BRILERIA
 					MyIsAlive = true;
 
 					AlarmModuleStatus TempWorkPoint = MyWorkPoint;
-					MyWorkPoint = AlarmModuleStatus.Watch;
+					if ( MyWorkPoint != AlarmModuleStatus.Off )
+						MyWorkPoint = AlarmModuleStatus.Watch;
 
 					if ( TempWorkPoint != MyWorkPoint )
 					{

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -125,6 +126,52 @@ namespace BRILERIA
 			Assert.Equal( "ALARM=START", Encoding.ASCII.GetString( Fixture.StateSock.Receive( ref From ) ) );
 			Assert.Equal( "ALARM=WATCH", Encoding.ASCII.GetString( Fixture.StateSock.Receive( ref From ) ) );
 			Assert.True( Fixture.NMTAlarm.IsAlive );
+		}
+
+		[Fact]
+		public void KeepsRunningWithoutTheCommServerAddress()
+		{
+			string			RunDir = Path.Combine( AlarmFixture.BasePath, "nocommserver", "run" );
+			string			ConfigureDir = Path.Combine( AlarmFixture.BasePath, "nocommserver", "datacard", "configure" );
+
+			Directory.CreateDirectory( RunDir );
+			Directory.CreateDirectory( ConfigureDir );
+			File.WriteAllText( Path.Combine( ConfigureDir, "NMTSTATION.ini" ), "[COMMON]\r\nNMTNAME=TEST01\r\n" );
+
+			ProcessStartInfo	Start = new ProcessStartInfo( "mono", "\"" + typeof( Alarm ).Assembly.Location + "\"" );
+			Start.WorkingDirectory = RunDir;
+			Start.UseShellExecute = false;
+			Start.RedirectStandardInput = true;
+			Start.EnvironmentVariables["MONO_IOMAP"] = "all";
+
+			Process			Station = Process.Start( Start );
+			Assert.False( Station.WaitForExit( 3000 ) );
+			Station.StandardInput.Close();
+			Assert.True( Station.WaitForExit( 10000 ) );
+			Assert.Equal( 0, Station.ExitCode );
+		}
+
+		[Fact]
+		public void SendsNoReportWhileTheModuleIsOffAndResumesAtWatch()
+		{
+			AlarmInfo		Door = Fixture.NMTAlarmCol.Door;
+			IPEndPoint		From = null;
+
+			Assert.True( WaitFor( () => Fixture.NMTAlarm.WorkPoint == Alarm.AlarmModuleStatus.Watch ) );
+			Fixture.NMTAlarm.WorkPoint = Alarm.AlarmModuleStatus.Off;
+			Thread.Sleep( 2000 );
+			Door.StartTime = DateTime.Now;
+			Door.WorkPoint = AlarmInfo.AlarmStatus.On;
+			Thread.Sleep( 3000 );
+
+			string			Start = "NMTDOOROPENED,TEST01," + At( Door.StartTime ) + ",START,,\r\n";
+			Assert.Equal( Alarm.AlarmModuleStatus.Off, Fixture.NMTAlarm.WorkPoint );
+			while ( Fixture.ServerSock.Available > 0 )
+				Assert.NotEqual( Start, Encoding.ASCII.GetString( Fixture.ServerSock.Receive( ref From ) ) );
+
+			Fixture.NMTAlarm.WorkPoint = Alarm.AlarmModuleStatus.Watch;
+			Assert.True( WaitReport( Start ) );
+			Answer( Door, "CONFIRMSTART" );
 		}
 
 		[Fact]
