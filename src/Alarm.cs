@@ -282,7 +282,7 @@ namespace BRILERIA
 		private static void WatchAlarmThread()
 		{
 			AlarmSock = new UdpClient();
-			AlarmAddr = new IPEndPoint( IPAddress.Parse( NMT_CommServerIP ), 7227 );
+			AlarmAddr = new IPEndPoint( IPAddress.Parse( NMT_CommServerIP ), ALARM_SEND_PORT );
 
 			string			StartTimeStr;
 			string			EndTimeStr;
