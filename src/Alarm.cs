@@ -765,7 +765,6 @@ namespace BRILERIA
 
 		private static bool WriteAlarmFile( AlarmInfo MyAlarmUnit, int SN )
 		{
-			string			TempStr = "";
 			string			DestFile = "";
 			string			AlarmFile = "";
 			string			CopyFile = "";
@@ -775,13 +774,12 @@ namespace BRILERIA
 			
 			try
 			{
-				TempStr = MyAlarmRecordDir;
-				if ( !Directory.Exists( TempStr ) )
+				if ( !Directory.Exists( MyAlarmRecordDir ) )
 				{
-					Directory.CreateDirectory( TempStr );
+					Directory.CreateDirectory( MyAlarmRecordDir );
 				}
 
-				AlarmFile = TempStr + MyAlarmUnit.StartTime.ToString( "yyyyMMddHHmmss" ) + SN.ToString( "D2" ) + ".alm";
+				AlarmFile = MyAlarmRecordDir + MyAlarmUnit.StartTime.ToString( "yyyyMMddHHmmss" ) + SN.ToString( "D2" ) + ".alm";
 				Alarm = new FileStream( AlarmFile, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete );
 				
 				Temp = Encoding.ASCII.GetBytes( NMT_StationName );
@@ -799,7 +797,7 @@ namespace BRILERIA
 				Alarm.Close();
 				Alarm.Dispose();
 
-				string[] AlarmFiles = Directory.GetFiles( TempStr );
+				string[] AlarmFiles = Directory.GetFiles( MyAlarmRecordDir );
 				if ( AlarmFiles.Length != 0 )
 				{
 					for ( i = 0; i < AlarmFiles.Length; i++ )
